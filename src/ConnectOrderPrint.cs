@@ -181,6 +181,8 @@ public static class Printing {
   doc.PrintPage+=delegate(object sender,PrintPageEventArgs e){
    var target=renderer.Pages[page];float w=target.Width*100/25.4f,h=target.Height*100/25.4f;
    var area=e.PageSettings.PrintableArea;
+   // Mono's printing never fills PrintableArea, so there the page bounds stand in for it.
+   if(area.IsEmpty&&Type.GetType("Mono.Runtime")!=null)area=e.PageBounds;
    if(area.Width<=0||area.Height<=0)throw new Exception(L.T("Provjerite pisač i njegove postavke."));
    // The scale only ever shrinks the image to fit the printable area; it never enlarges it.
    float scale=Math.Min(1,Math.Min(area.Width/w,area.Height/h));

@@ -23,7 +23,7 @@ namespace ConnectOrderPrint
         /// Shared palette: Ink for primary text, Muted for secondary text and idle states, Green
         /// for primary buttons and healthy states.
         /// </summary>
-        static readonly Color Ink = Color.FromArgb(18, 35, 50), Muted = Color.FromArgb(104, 122, 138), Green = Color.FromArgb(0, 164, 138);
+        internal static readonly Color Ink = Color.FromArgb(18, 35, 50), Muted = Color.FromArgb(104, 122, 138), Green = Color.FromArgb(0, 164, 138);
         Settings cfg;
         List<Entry> entries;
         string journal;
