@@ -169,11 +169,15 @@ public static class Printing {
   var doc=new PrintDocument();doc.PrinterSettings.PrinterName=s.Printer;doc.PrinterSettings.Copies=(short)s.Copies;doc.DocumentName="Connect "+L.T("Narudžba #")+order.order_id;
   doc.PrintController=new StandardPrintController();
   doc.DefaultPageSettings.Margins=new Margins(0,0,0,0);
+  // A page's size in hundredths of an inch. Mono's CUPS printing takes the size of the whole job
+  // from the default page settings, so the first page's size is set there too.
+  Func<ReceiptPage,PaperSize> size=target=>new PaperSize("OrderPrint "+s.Paper,(int)Math.Round(target.Width*100f/25.4),(int)Math.Round(target.Height*100f/25.4));
+  doc.DefaultPageSettings.PaperSize=size(renderer.Pages[0]);
   // The page counter is reset for each print run, because the same document can be printed again.
   doc.BeginPrint+=delegate{page=0;};
   doc.QueryPageSettings+=delegate(object sender,QueryPageSettingsEventArgs e){
    var target=renderer.Pages[page];
-   var paper=new PaperSize("OrderPrint "+s.Paper,(int)Math.Round(target.Width*100f/25.4),(int)Math.Round(target.Height*100f/25.4));
+   var paper=size(target);
    // A driver paper size within 3 hundredths of an inch in both width and height is used in place
    // of the custom one. Drivers often ignore sizes they do not list.
    foreach(PaperSize available in doc.PrinterSettings.PaperSizes) if(Math.Abs(available.Width-paper.Width)<3&&Math.Abs(available.Height-paper.Height)<3){paper=available;break;}

@@ -121,6 +121,8 @@ class Handler(BaseHTTPRequestHandler):
             store.statuses[order_id] = target
             s = store.status(target)
             return 200, {"ok": True, "updated_status": {"order_id": order_id, "status": target, "status_name": s["name"], "status_color": s["color"]}}
+        if action not in ("received", "begin", "ack", "uncertain"):
+            return 400, {"ok": False, "error": "Nepoznata radnja: %s" % action}
         if key not in store.states:
             return 404, {"ok": False, "error": "Nepoznat zadatak ispisa."}
         if action == "received":
@@ -132,12 +134,11 @@ class Handler(BaseHTTPRequestHandler):
             if granted:
                 store.states[key] = "printing"
             return 200, {"ok": True, "granted": granted, "state": store.states[key]}
-        if action in ("ack", "uncertain"):
-            store.states[key] = "printed" if action == "ack" else "uncertain"
-            if action == "uncertain":
-                store.messages[key] = r.get("message")
-            return 200, {"ok": True, "state": store.states[key]}
-        return 400, {"ok": False, "error": "Nepoznata radnja: %s" % action}
+        # ack or uncertain
+        store.states[key] = "printed" if action == "ack" else "uncertain"
+        if action == "uncertain":
+            store.messages[key] = r.get("message")
+        return 200, {"ok": True, "state": store.states[key]}
 
     def log_message(self, *args):
         pass
