@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using ConnectOrderPrint;
 using Xunit;
@@ -42,6 +43,61 @@ public class MainFormTests
             Assert.Equal(new[] { "1002-1 superseded", "1002-2 confirmed", "1001-1 confirmed" }, states);
             Assert.Equal(2, Directory.GetFiles(server.Pdfs).Length);
             Assert.Contains("Čeka ispis: 0", Status(form));
+        }
+    }
+
+    [Fact]
+    public void AutomaticPrintGoesToPrinterOnTemplatePaper()
+    {
+        Harness.FreshDisk();
+        // The Receipt queue (stubs/printer.sh) writes each job as a PDF to ~/PDF.
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
+        var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+        using (var server = new StubServer())
+        {
+            var settings = server.Settings("Receipt"); settings.Paper = "58 mm";
+            using (var form = Harness.Window(settings)) CheckNow(form);
+            Assert.Equal("Predano Windows redu za ispis", Harness.Journal(settings).Single().Message);
+            Assert.Equal("confirmed", Harness.Journal(settings).Single().State);
+        }
+        Harness.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder).Except(before).Any(f => new FileInfo(f).Length > 0), 60);
+        Thread.Sleep(1000);
+        var pdf = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(Directory.GetFiles(folder).Except(before).Single()));
+        // 58 mm is 164 points.
+        Assert.Matches(@"/MediaBox \[0 0 16[34](\.\d+)? ", pdf);
+    }
+
+    [Fact]
+    public void SettingsChecksPresetsAndLanguages()
+    {
+        Harness.FreshDisk();
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using (var server = new StubServer())
+        using (var dialogs = new Dialogs())
+        {
+            var start = server.Settings(); start.Language = "fr";
+            using (var form = new SettingsForm(start))
+            {
+                form.Show();
+                var combos = Harness.All(form).OfType<ComboBox>().ToList();
+                var language = combos.Single(c => c.DisplayMember == "name"); var paper = combos.Single(c => c.Items.Contains("A4"));
+                Func<int, NumericUpDown> number = maximum => Harness.All(form).OfType<NumericUpDown>().Single(n => n.Maximum == maximum);
+                var url = Harness.All(form).OfType<TextBox>().Single(t => t.Text == server.Url);
+                var save = Harness.All(form).OfType<Button>().Single(b => b.Text == "Spremi postavke");
+                // Opening with a key fetches the server's languages.
+                Harness.WaitFor(() => language.Items.Count == 3);
+                paper.SelectedItem = "A4";
+                Assert.Equal(new[] { 210m, 297m }, new[] { number(400).Value, number(1200).Value });
+                paper.SelectedItem = "58 mm";
+                Assert.Equal(new[] { 58m, 250m }, new[] { number(400).Value, number(1200).Value });
+                save.PerformClick();
+                language.SelectedIndex = 1; number(30).Value = 22; save.PerformClick();
+                number(30).Value = 4; url.Text = "ftp://a.example/p"; save.PerformClick();
+                Assert.Equal(new[] { "Odaberite jezik i osvježite popis jezika.", "Margine su prevelike za odabrani papir.", "Unesite HTTP ili HTTPS adresu." }, dialogs.Texts);
+                url.Text = server.Url; save.PerformClick();
+                Assert.Equal(DialogResult.OK, form.DialogResult);
+                Assert.Equal(new object[] { "en", 58, "58 mm", Harness.Pdf }, new object[] { form.Value.Language, form.Value.Width, form.Value.Paper, form.Value.Printer });
+            }
         }
     }
 
@@ -86,11 +142,11 @@ public class MainFormTests
         using (var form = Harness.Window(server.Settings()))
         {
             Harness.Click(form, "Pokreni");
-            Assert.True(Harness.Field<Timer>(form, "poll").Enabled);
+            Assert.True(Harness.Field<System.Windows.Forms.Timer>(form, "poll").Enabled);
             Harness.WaitFor(() => Directory.GetFiles(server.Pdfs).Length == 1 && Idle(form));
             Assert.StartsWith("Aktivno", Status(form));
             Harness.Click(form, "Zaustavi");
-            Assert.False(Harness.Field<Timer>(form, "poll").Enabled);
+            Assert.False(Harness.Field<System.Windows.Forms.Timer>(form, "poll").Enabled);
             Assert.Equal("Zaustavljeno", Status(form));
         }
     }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using ConnectOrderPrint;
 using Xunit;
@@ -213,24 +211,9 @@ public class RulesTests
         Assert.Null(error(new Settings { Printer = Harness.Pdf }, true));
         Assert.Null(error(new Settings { Printer = "Receipt" }, true));
         if (!System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().Contains("Office-PDF"))
-            Process.Start("lpadmin", "-p Office-PDF -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd").WaitForExit();
+            System.Diagnostics.Process.Start("lpadmin", "-p Office-PDF -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd").WaitForExit();
         Assert.StartsWith("Ovaj virtualni pisač zahtijeva ručni ispis.", error(new Settings { Printer = "Office-PDF" }, true));
         Assert.Null(error(new Settings { Printer = "Office-PDF" }, false));
-    }
-
-    [Fact]
-    public void PrinterJobHasTemplatePaperSize()
-    {
-        Harness.FreshDisk();
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
-        Directory.CreateDirectory(folder);
-        var before = Directory.GetFiles(folder);
-        Printing.Print(new Settings { Printer = "Receipt", Paper = "58 mm", Height = 250 }, Printing.Sample(), false);
-        Harness.WaitFor(() => Directory.GetFiles(folder).Except(before).Any(f => new FileInfo(f).Length > 0), 60);
-        Thread.Sleep(1000);
-        var pdf = Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(Directory.GetFiles(folder).Except(before).Single()));
-        // 58 mm is 164 points.
-        Assert.Matches(@"/MediaBox \[0 0 16[34](\.\d+)? ", pdf);
     }
 
     [Fact]
