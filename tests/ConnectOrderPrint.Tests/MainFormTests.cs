@@ -23,8 +23,8 @@ public class MainFormTests
         Harness.WaitFor(() => Idle(form));
     }
 
-    static Entry Waiting(int order, string attempt, string language = "hr") =>
-        new Entry { State = "waiting", Time = "18.12.2026. 10:00:00", Job = new Job { order_id = order, attempt = attempt, order = new Order { order_id = order, customer = "Kupac " + order, status = "O", content_language = language, currency = "EUR" } } };
+    static Entry Waiting(int order, string attempt) =>
+        new Entry { State = "waiting", Time = "18.12.2026. 10:00:00", Job = new Job { order_id = order, attempt = attempt, order = new Order { order_id = order, customer = "Kupac " + order, status = "O", content_language = "hr", currency = "EUR" } } };
 
     [Fact]
     public void CheckNowPrintsNewJobsAndMarksSupersededReprints()
