@@ -640,8 +640,10 @@ namespace ConnectOrderPrint
                 if (busy) { MessageBox.Show(L.T("Pričekajte završetak trenutnog zadatka.")); return; }
                 var waiting = entry.State == "waiting";
                 if (!waiting && MessageBox.Show(this, L.T("Ova radnja može ispisati dodatnu kopiju. Nastaviti?"), L.T("Ponovni ispis"), MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                // A poll tick may have started a check while the confirmation was open.
+                if (busy) { MessageBox.Show(L.T("Pričekajte završetak trenutnog zadatka.")); return; }
                 try {
-                    // Validate runs before busy is set, and the busy check above returns before
+                    // Validate runs before busy is set, and the busy checks above return before
                     // the try; a Validate failure is shown and FinishOperation still clears busy.
                     Printing.Validate(cfg, true); busy = true;
                     // The selected order is the job the merchant reviewed. Fetch its

@@ -41,7 +41,8 @@ public class ReceiptRenderer : IDisposable {
         int printable = (int)Math.Round(contentWidth / 25.4 * 203);
         if (this.brand.vendor_logo != null) vendorLogo = this.brand.vendor_logo.Open(profile.Thermal, printable);
         if (this.brand.connect_logo != null) connectLogo = this.brand.connect_logo.Open(profile.Thermal, printable);
-        Build();
+        // A layout that throws returns no object to the caller, so what was opened is released here.
+        try { Build(); } catch { Dispose(); throw; }
     }
 
     /// <summary>

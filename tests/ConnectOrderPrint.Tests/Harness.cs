@@ -79,6 +79,8 @@ sealed class Dialogs : IDisposable
     public readonly List<string> Texts = new List<string>();
     public DialogResult Answer = DialogResult.OK;
     public Action<Form> OnForm;
+    /// <summary>Runs while a message box is still open, before it is answered.</summary>
+    public Action OnMessage;
     readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 150 };
     readonly HashSet<Form> seen = new HashSet<Form>();
 
@@ -91,7 +93,7 @@ sealed class Dialogs : IDisposable
                 var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 // Handled after the tick, so a dialog that OnForm opens is answered too.
                 if (text == null) { if (OnForm != null) form.BeginInvoke(OnForm, form); continue; }
-                Texts.Add((string)text.GetValue(form)); form.DialogResult = Answer;
+                Texts.Add((string)text.GetValue(form)); OnMessage?.Invoke(); form.DialogResult = Answer;
             }
         };
         timer.Start();

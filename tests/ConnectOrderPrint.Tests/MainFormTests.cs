@@ -199,9 +199,19 @@ public class MainFormTests
                 Harness.Click(tabs.SelectedTab, "Ispiši narudžbu");
                 Harness.WaitFor(() => Idle(form));
                 Assert.Equal("confirmed", Harness.Journal(settings).Single().State);
+                // A poll tick while the copy's confirmation is open starts a check, here on a server
+                // that is slow to answer, so the copy waits.
+                Action<string> signal = name => System.Diagnostics.Process.Start("bash", "-c \"kill -" + name + " " + Harness.Field<System.Diagnostics.Process>(server, "process").Id + "\"").WaitForExit();
+                var poll = Harness.Field<System.Windows.Forms.Timer>(form, "poll");
+                dialogs.OnMessage = () => { dialogs.OnMessage = null; signal("STOP"); typeof(System.Windows.Forms.Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(poll, new object[] { EventArgs.Empty }); };
+                Harness.Click(tabs.SelectedTab, "Ispiši narudžbu");
+                Harness.WaitFor(() => dialogs.Texts.Count == 2);
+                signal("CONT");
+                Harness.WaitFor(() => Idle(form));
+                Assert.Single(Directory.GetFiles(server.Pdfs));
                 Harness.Click(tabs.SelectedTab, "Ispiši narudžbu");
                 Harness.WaitFor(() => Idle(form) && Directory.GetFiles(server.Pdfs).Length == 2);
-                Assert.Equal(new[] { "Ova radnja može ispisati dodatnu kopiju. Nastaviti?" }, dialogs.Texts);
+                Assert.Equal(new[] { "Ova radnja može ispisati dodatnu kopiju. Nastaviti?", "Pričekajte završetak trenutnog zadatka.", "Ova radnja može ispisati dodatnu kopiju. Nastaviti?" }, dialogs.Texts);
                 Assert.StartsWith("Ručno spremljena PDF kopija", Harness.Journal(settings).Single().Message);
                 Harness.Click(tabs.SelectedTab, "Zatvori tab");
                 Assert.Equal(1, tabs.TabCount);
