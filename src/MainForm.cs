@@ -45,9 +45,9 @@ namespace ConnectOrderPrint
         string business = L.T("Vaš prodavatelj");
         /// <summary>
         /// Both are Windows Forms timers, so their Tick handlers run on the UI thread. poll drives
-        /// automatic checks; sound ticks once a second only to refresh the banner clock.
+        /// automatic checks; clock ticks once a second only to refresh the banner clock.
         /// </summary>
-        readonly Timer poll = new Timer(), sound = new Timer();
+        readonly Timer poll = new Timer(), clock = new Timer();
         Label connection, connectionDot, storefrontLabel, status, businessLabel, sloganLabel, printerLabel;
         Label serverState, serverAddress, outputState, outputName;
         readonly ToolTip connectionHints = new ToolTip();
@@ -94,15 +94,15 @@ namespace ConnectOrderPrint
             // cfg.Interval is in seconds, so 30 becomes a 30000 ms poll interval. Timer ticks
             // start checks with manual set to false, so they stop printing as soon as polling has
             // been stopped.
-            poll.Interval = cfg.Interval * 1000; poll.Tick += async (a, b) => await Check(false); sound.Interval = 1000; sound.Tick += (a, b) => UpdateClock(); sound.Start();
+            poll.Interval = cfg.Interval * 1000; poll.Tick += async (a, b) => await Check(false); clock.Interval = 1000; clock.Tick += (a, b) => UpdateClock(); clock.Start();
             tray = new NotifyIcon { Icon = ApplicationIcon.Value, Text = "Connect Order Print", Visible = !preview };
-            var tm = new ContextMenuStrip();
+            var trayMenu = new ContextMenuStrip();
             // The tray menu item order (open, stop, exit) matters: Settings relabels these items
             // by index 0, 1 and 2 after a language change.
-            tm.Items.Add(L.T("Otvori"), null, (a, b) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
-            tm.Items.Add(L.T("Zaustavi"), null, (a, b) => Stop());
-            tm.Items.Add(L.T("Izlaz"), null, (a, b) => Close());
-            tray.ContextMenuStrip = tm; tray.DoubleClick += (a, b) => { Show(); WindowState = FormWindowState.Normal; Activate(); };
+            trayMenu.Items.Add(L.T("Otvori"), null, (a, b) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
+            trayMenu.Items.Add(L.T("Zaustavi"), null, (a, b) => Stop());
+            trayMenu.Items.Add(L.T("Izlaz"), null, (a, b) => Close());
+            tray.ContextMenuStrip = trayMenu; tray.DoubleClick += (a, b) => { Show(); WindowState = FormWindowState.Normal; Activate(); };
             // Closing is cancelled while busy, and Stop keeps new work from starting;
             // FinishOperation later sees exitRequested and calls Close again, and this handler
             // then runs to the end.
@@ -112,7 +112,7 @@ namespace ConnectOrderPrint
                 if (busy) { b.Cancel = true; exitRequested = true; Stop(); status.Text = L.T("Zatvaranje nakon završetka trenutnog zadatka…"); return; }
                 // The timers, the alert sound and the tray icon are shut down only on the real
                 // close, so a cancelled close leaves them running until the job ends.
-                poll.Stop(); sound.Stop(); NotificationAudio.Stop();
+                poll.Stop(); clock.Stop(); NotificationAudio.Stop();
                 tray.Visible = false; tray.Dispose();
                 connectionHints.Dispose();
             };
@@ -136,7 +136,7 @@ namespace ConnectOrderPrint
         /// message box, so an exception thrown inside the handler is shown to the user instead of
         /// reaching the message loop.
         /// </summary>
-        Button ButtonAt(string text, Action action, bool primary = false)
+        SoftButton ButtonAt(string text, Action action, bool primary = false)
         {
             var b = new SoftButton { Text = text, Height = 48, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat,
                 BackColor = primary ? Green : Color.White, ForeColor = primary ? Color.White : Ink, Cursor = Cursors.Hand,
@@ -165,7 +165,7 @@ namespace ConnectOrderPrint
             // 90 for the connection box and 52 each for the three navigation buttons. Row 6 takes
             // the leftover height and stays empty, which pushes the footer (row 7, 68) and the
             // quit button (row 8, 52) to the bottom.
-            foreach (var mm in new float[] { 105, 42, 90, 52, 52, 52 }) { float x = mm; side.RowStyles.Add(new RowStyle(SizeType.Absolute, x)); }
+            foreach (var height in new float[] { 105, 42, 90, 52, 52, 52 }) side.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             side.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             side.RowStyles.Add(new RowStyle(SizeType.Absolute, 68));
             side.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
@@ -186,7 +186,7 @@ namespace ConnectOrderPrint
             stateBox.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 25)); stateBox.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // Connection box rows: 12 for the divider, 32 for the dot and state, 23 for the
             // subtitle; the storefront list gets the rest of the height.
-            foreach (var mm in new float[] { 12, 32, 23 }) { float x = mm; stateBox.RowStyles.Add(new RowStyle(SizeType.Absolute, x)); }
+            foreach (var height in new float[] { 12, 32, 23 }) stateBox.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             stateBox.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             var divider = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Color.FromArgb(60, 83, 98) };
             stateBox.Controls.Add(divider, 0, 0); stateBox.SetColumnSpan(divider, 2);
@@ -213,7 +213,7 @@ namespace ConnectOrderPrint
             {
                 // Only the first navigation button is built as primary, and the loop also gives it
                 // the green background and bold font, so the dashboard always looks selected.
-                var b = (SoftButton)ButtonAt(buttons[i], actions[i], i == 0);
+                var b = ButtonAt(buttons[i], actions[i], i == 0);
                 b.Navigation = true; b.Glyph = glyphs[i];
                 b.ForeColor = Color.White; b.BackColor = i == 0 ? Green : Color.FromArgb(44, 57, 66);
                 b.Font = new Font("Segoe UI", 10, i == 0 ? FontStyle.Bold : FontStyle.Regular);
@@ -239,7 +239,7 @@ namespace ConnectOrderPrint
             };
             sidebarFooter.Controls.Add(merchantWebsite, 0, 2);
             side.Controls.Add(sidebarFooter, 0, 7);
-            var quit = (SoftButton)ButtonAt(L.T("Izlaz"), () => Close());
+            var quit = ButtonAt(L.T("Izlaz"), () => Close());
             quit.Navigation = true; quit.Glyph = "⏻"; quit.BackColor = ColorTranslator.FromHtml("#ed1d45"); quit.ForeColor = Color.White;
             side.Controls.Add(quit, 0, 8);
 
@@ -258,8 +258,8 @@ namespace ConnectOrderPrint
             content.Controls.Add(left, 0, 0);
             // UpdateClock runs right after appBanner is set, so the time shows before the first
             // one-second tick.
-            var heroPanel = new Banner { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 14) }; appBanner = heroPanel; UpdateClock();
-            left.Controls.Add(heroPanel, 0, 0);
+            appBanner = new Banner { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 14) }; UpdateClock();
+            left.Controls.Add(appBanner, 0, 0);
             // ApplyBranding reads appLogo, businessLabel, sloganLabel, storefrontLabel and
             // appBanner, so it can only run once all of them have been created above.
             ApplyBranding();
@@ -269,10 +269,10 @@ namespace ConnectOrderPrint
             var subtext = LabelAt(L.T("Narudžbe stižu i bez pisača.\nIspis na odabrani pisač ili automatski PDF."), 11, Muted); subtext.TextAlign = ContentAlignment.MiddleCenter; ready.Controls.Add(subtext);
             var buttonsRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
             buttonsRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F)); buttonsRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
-            var startButton = (SoftButton)ButtonAt(L.T("Pokreni"), () => Start(), true);
+            var startButton = ButtonAt(L.T("Pokreni"), () => Start(), true);
             startButton.Glyph = "play";
             buttonsRow.Controls.Add(startButton);
-            var stopButton = (SoftButton)ButtonAt(L.T("Zaustavi"), () => Stop(), false);
+            var stopButton = ButtonAt(L.T("Zaustavi"), () => Stop(), false);
             stopButton.Glyph = "stop"; stopButton.ForeColor = ColorTranslator.FromHtml("#ed1d45");
             buttonsRow.Controls.Add(stopButton);
             ready.Controls.Add(buttonsRow);
@@ -282,11 +282,11 @@ namespace ConnectOrderPrint
             for (int i = 0; i < 3; i++) quickActions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33F));
             // A manual check passes true, so its print loop keeps going even when polling is
             // stopped; it still ends early if Stop is pressed during it.
-            var checkButton = (SoftButton)ButtonAt(L.T("Provjeri sada"), async () => await Check(true), false);
+            var checkButton = ButtonAt(L.T("Provjeri sada"), async () => await Check(true), false);
             checkButton.Glyph = "search"; checkButton.Subtitle = L.T("Nove narudžbe"); quickActions.Controls.Add(checkButton);
-            var reprintButton = (SoftButton)ButtonAt(L.T("Ponovni ispis"), () => ShowOrder(), false);
+            var reprintButton = ButtonAt(L.T("Ponovni ispis"), () => ShowOrder(), false);
             reprintButton.Glyph = "printer"; reprintButton.Subtitle = L.T("Odaberi narudžbu"); quickActions.Controls.Add(reprintButton);
-            var testPrintButton = (SoftButton)ButtonAt(L.T("Probni ispis"), TestPrint, false);
+            var testPrintButton = ButtonAt(L.T("Probni ispis"), TestPrint, false);
             testPrintButton.Glyph = "document"; testPrintButton.Subtitle = L.T("Testna stranica"); quickActions.Controls.Add(testPrintButton);
             left.Controls.Add(quickActions, 0, 2);
             var stateRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
@@ -294,9 +294,9 @@ namespace ConnectOrderPrint
             var leftStateRow = new TableLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = new Padding(0, 0, 8, 0), Padding = new Padding(2), RowCount = 3 };
             leftStateRow.RowStyles.Add(new RowStyle(SizeType.Absolute, 18F)); leftStateRow.RowStyles.Add(new RowStyle(SizeType.Percent, 50F)); leftStateRow.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
             leftStateRow.Controls.Add(LabelAt(L.T("Zvuk i obavijesti"), 12, Ink));
-            var stopSound = (SoftButton)ButtonAt(L.T("Zaustavi zvuk"), () => NotificationAudio.Stop(), false);
+            var stopSound = ButtonAt(L.T("Zaustavi zvuk"), () => NotificationAudio.Stop(), false);
             stopSound.Margin = new Padding(2); stopSound.Glyph = "mute"; stopSound.IconColor = ColorTranslator.FromHtml("#ed1d45"); leftStateRow.Controls.Add(stopSound);
-            var testSound = (SoftButton)ButtonAt(L.T("Testiraj zvuk"), () => NotificationAudio.Play(false), false);
+            var testSound = ButtonAt(L.T("Testiraj zvuk"), () => NotificationAudio.Play(false), false);
             testSound.Margin = new Padding(2); testSound.Glyph = "play"; testSound.IconColor = Green; leftStateRow.Controls.Add(testSound);
             stateRow.Controls.Add(leftStateRow, 0, 0);
             var rightStateRow = new TableLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(10), Margin = new Padding(0, 8, 8, 0), RowCount = 2, ColumnCount = 1 };
@@ -585,7 +585,7 @@ namespace ConnectOrderPrint
             using (var f = new Form { Text = L.T("Probni ispis"), Size = new Size(600, 650), StartPosition = FormStartPosition.CenterParent })
             {
                 f.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Text = Printing.Text(Printing.Sample()), ScrollBars = ScrollBars.Vertical });
-                var print = (SoftButton)ButtonAt(L.T("Ispiši probnu stranicu"), () => { Printing.Print(cfg, Printing.Sample(), false); MessageBox.Show(L.T("Probni ispis je dovršen. PDF se nalazi u mapi odabranoj u postavkama; ostali ispisi u Windows redu.")); });
+                var print = ButtonAt(L.T("Ispiši probnu stranicu"), () => { Printing.Print(cfg, Printing.Sample(), false); MessageBox.Show(L.T("Probni ispis je dovršen. PDF se nalazi u mapi odabranoj u postavkama; ostali ispisi u Windows redu.")); });
                 print.Dock = DockStyle.Bottom;
                 f.Controls.Add(print);
                 f.ShowDialog(this);
@@ -619,9 +619,9 @@ namespace ConnectOrderPrint
             header.Controls.Add(LabelAt(L.T("Narudžba #") + entry.Job.order_id, 20, Ink));
             // The button's own action is empty; the menu opens from the separate Click handler.
             // The Name and Tag let UpdateStatusButtons find the button and its entry.
-            var status = (SoftButton)ButtonAt(L.T("Status"), () => { }, true);
-            status.Dropdown = true;
-            status.Name = "change_order_status"; status.Tag = entry; status.Font = new Font("Segoe UI", 11F, FontStyle.Regular); status.Click += (s, e) => OpenStatusMenu(status, entry); header.Controls.Add(status);
+            var statusButton = ButtonAt(L.T("Status"), () => { }, true);
+            statusButton.Dropdown = true;
+            statusButton.Name = "change_order_status"; statusButton.Tag = entry; statusButton.Font = new Font("Segoe UI", 11F, FontStyle.Regular); statusButton.Click += (s, e) => OpenStatusMenu(statusButton, entry); header.Controls.Add(statusButton);
             // Docking is laid out in reverse order of the Controls collection, so the fill-docked
             // details view is added first and only gets the space left after the header, footer
             // and action bar.
@@ -655,7 +655,7 @@ namespace ConnectOrderPrint
                         entry.Job.order = details.order;
                         SaveJournal();
                     }
-                    if (waiting) { var ordinary = Queue(new Api(cfg)); await Task.Run(() => ordinary.Submit(entry, job => Printing.Submit(cfg, job))); }
+                    if (waiting) { var queue = Queue(new Api(cfg)); await Task.Run(() => queue.Submit(entry, job => Printing.Submit(cfg, job))); }
                     else { var output = await Task.Run(() => Printing.Submit(cfg, entry.Job)); entry.Message = string.IsNullOrEmpty(output) ? L.T("Ručno predana kopija u Windows red") : L.T("Ručno spremljena PDF kopija") + ": " + output; SaveJournal(); }
                     footer.Text = entry.Message; } catch (Exception exception) { MessageBox.Show(this, exception.Message, L.T("Ispis")); }
                 finally { FinishOperation(); } });
@@ -678,32 +678,32 @@ namespace ConnectOrderPrint
 
         /// <summary>
         /// Refreshes one tab's order from the server. It waits in 100 ms steps until no other
-        /// operation is active, then takes busy itself. shouldAbort records that this call owns
-        /// busy, so FinishOperation runs only in that case.
+        /// operation is active, then takes busy itself. ownsBusy records that this call owns busy,
+        /// so FinishOperation runs only in that case.
         /// </summary>
         async Task RefreshOrderDetails(Entry entry, TabPage page)
         {
             // No token means no server access, so the stored data stays on screen; a tab that is
             // already in detailsRefreshing is not refreshed twice.
             if (string.IsNullOrEmpty(cfg.Token) || !detailsRefreshing.Add(page)) return;
-            var captured = cfg; var selected = entry; var shouldAbort = false;
+            var captured = cfg; var ownsBusy = false;
             try
             {
                 while (busy && !page.IsDisposed) await Task.Delay(100);
                 // Settings replaces the cfg object, so a reference change means the account may
                 // have changed while waiting, and the refresh is dropped.
                 if (page.IsDisposed || captured != cfg) return;
-                busy = true; shouldAbort = true;
-                var reply = await Task.Run(() => new Api(captured).Call("order_details", selected.Job));
+                busy = true; ownsBusy = true;
+                var reply = await Task.Run(() => new Api(captured).Call("order_details", entry.Job));
                 if (reply.order == null) throw new Exception(L.T("Osvježite detalje narudžbe i pokušajte ponovno."));
                 // The fresh order replaces the stored one in every entry with the same order_id,
                 // not just the one shown in this tab.
-                foreach (var journalEntry in entries.Where(e => e.Job.order_id == selected.Job.order_id))
+                foreach (var journalEntry in entries.Where(e => e.Job.order_id == entry.Job.order_id))
                     journalEntry.Job.order = reply.order;
                 SaveJournal();
                 if (!page.IsDisposed)
                 {
-                    ApplyOrderDetails(selected, page);
+                    ApplyOrderDetails(entry, page);
                     UpdateStatusButtons();
                 }
             }
@@ -716,7 +716,7 @@ namespace ConnectOrderPrint
             finally
             {
                 detailsRefreshing.Remove(page);
-                if (shouldAbort) FinishOperation();
+                if (ownsBusy) FinishOperation();
             }
         }
 
