@@ -13,7 +13,6 @@ using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ConnectOrderPrint;
 using IOPath = System.IO.Path;
 using Microsoft.Win32;
 
@@ -66,9 +65,9 @@ public class OrderQueue {
   // The list is copied because each state change alters what the Where filter selects.
   foreach(var e in entries.Where(e=>e.State=="submitted").ToList()){call("ack",e.Job,null);e.State="confirmed";save();}
   foreach(var e in entries.Where(e=>e.State=="waiting").ToList()){
-   var state=call("received",e.Job,null);
-   if(state.obsolete){e.State="superseded";e.Message="Zamijenjeno novim zadatkom u administraciji.";save();}
-   else if(state.state!="received"&&state.state!="queued"){e.State="uncertain";e.Message="Stanje na poslužitelju: "+state.state+". Provjerite prethodni ispis.";save();}
+   var reply=call("received",e.Job,null);
+   if(reply.obsolete){e.State="superseded";e.Message="Zamijenjeno novim zadatkom u administraciji.";save();}
+   else if(reply.state!="received"&&reply.state!="queued"){e.State="uncertain";e.Message="Stanje na poslužitelju: "+reply.state+". Provjerite prethodni ispis.";save();}
   }
  }
  /// <summary>
@@ -128,7 +127,7 @@ public class Api {
   if(targetStatus!=null){request["target_status"]=targetStatus;request["expected_status"]=expectedStatus;}
   // Redirects are disabled so the token header is never replayed to another host. For local HTTP
   // the proxy is bypassed.
-  byte[] data;data=Encoding.UTF8.GetBytes(Disk.Json.Serialize(request));var req=(HttpWebRequest)WebRequest.Create(uri);if(cfg.LocalHttp&&uri.Scheme=="http")req.Proxy=null;req.Method="POST";req.AllowAutoRedirect=false;req.Timeout=15000;req.ReadWriteTimeout=15000;req.UserAgent="ConnectOrderPrint/1.2";req.ContentType="application/json";req.Headers["X-Connect-Print-Token"]=cfg.Token;req.ContentLength=data.Length;
+  var data=Encoding.UTF8.GetBytes(Disk.Json.Serialize(request));var req=(HttpWebRequest)WebRequest.Create(uri);if(cfg.LocalHttp&&uri.Scheme=="http")req.Proxy=null;req.Method="POST";req.AllowAutoRedirect=false;req.Timeout=15000;req.ReadWriteTimeout=15000;req.UserAgent="ConnectOrderPrint/1.2";req.ContentType="application/json";req.Headers["X-Connect-Print-Token"]=cfg.Token;req.ContentLength=data.Length;
   using(var stream=req.GetRequestStream())stream.Write(data,0,data.Length);
   // Any reply that is not 200 with ok=true becomes an exception, and the server's error text is
   // used when it gives one.
