@@ -83,8 +83,8 @@ public class ReceiptRenderer : IDisposable {
                seller = string.Join(", ", new[] { order.seller_address, cityLine }.Where(v => !string.IsNullOrWhiteSpace(v)));
         foreach (var line in new[] { seller, string.IsNullOrWhiteSpace(order.seller_phone) ? null : "Tel: " + order.seller_phone }) if (!string.IsNullOrWhiteSpace(line)) foreach (var l in Wrap(line, contentWidth, fontSize - 1, false)) { Text(l, profile.Margin, y, contentWidth, fontSize - 1, false, profile.Thermal ? StringAlignment.Center : StringAlignment.Near); y += LineHeight(fontSize - 1) * .87f; }
         y += 2;
-        float id = profile.Thermal ? fontSize + 3 : fontSize + 7; string label = L.T("NARUDŽBA #") + order.order_id;
-        foreach (var l in profile.Thermal ? Wrap(label, contentWidth, id, true) : new List<string> { label }) { Text(l, profile.Margin, y, contentWidth, id, true, profile.Thermal ? StringAlignment.Center : StringAlignment.Near); y += LineHeight(id); }
+        float idSize = profile.Thermal ? fontSize + 3 : fontSize + 7; string label = L.T("NARUDŽBA #") + order.order_id;
+        foreach (var l in profile.Thermal ? Wrap(label, contentWidth, idSize, true) : new List<string> { label }) { Text(l, profile.Margin, y, contentWidth, idSize, true, profile.Thermal ? StringAlignment.Center : StringAlignment.Near); y += LineHeight(idSize); }
         y += 1; string meta = (order.date ?? "") + (Pages.Count > 0 ? L.T(" • nastavak") : "");
         foreach (var l in profile.Thermal ? Wrap(meta, contentWidth, fontSize - 1, false) : new List<string> { meta }) { Text(l, profile.Margin, y, contentWidth, fontSize - 1, false, profile.Thermal ? StringAlignment.Center : StringAlignment.Near); y += LineHeight(fontSize - 1); }
         // header records where the body starts, so Need can tell when a page holds no body content
@@ -100,8 +100,8 @@ public class ReceiptRenderer : IDisposable {
         Rule(bottom); float fy = bottom + 2;
         Text(L.T("Potvrda narudžbe • nije fiskalni račun"), profile.Margin, fy, contentWidth, profile.Thermal ? 6.5f : 8, false, StringAlignment.Center); fy += 4.5f;
         if (connectLogo != null) { Logo(connectLogo, profile.Margin, fy, contentWidth, profile.Thermal ? 9 : 10); fy += profile.Thermal ? 10 : 11; } else { Text("CONNECT MARKETPLACE", profile.Margin, fy, contentWidth, profile.Thermal ? 8 : 10, true, StringAlignment.Center); fy += 5; }
-        float fize = profile.Thermal ? 6.5f : 8;
-        foreach (var l in Wrap(Footer, contentWidth, fize, false)) { Text(l, profile.Margin, fy, contentWidth, fize, false, StringAlignment.Center); fy += LineHeight(fize); }
+        float footerSize = profile.Thermal ? 6.5f : 8;
+        foreach (var l in Wrap(Footer, contentWidth, footerSize, false)) { Text(l, profile.Margin, fy, contentWidth, footerSize, false, StringAlignment.Center); fy += LineHeight(footerSize); }
         Pages.Add(page);
     }
     /// <summary>
@@ -242,12 +242,12 @@ public static class ReceiptPdf {
                 // The content string is pure ASCII, so its character count equals its byte length
                 // in /Length. The matrix stretches the unit image square over the whole MediaBox.
                 string content = "q " + N(width) + " 0 0 " + N(height) + " 0 0 cm /Im" + i + " Do Q"; obj(id + 1, "<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
-                using (var bitmap = renderer.Render(i)) using (var box = new MemoryStream()) {
+                using (var bitmap = renderer.Render(i)) using (var jpegStream = new MemoryStream()) {
                     var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/jpeg");
-                    using (var parameters = new EncoderParameters(1)) { parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 95L); bitmap.Save(box, jpeg, parameters); }
+                    using (var parameters = new EncoderParameters(1)) { parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 95L); bitmap.Save(jpegStream, jpeg, parameters); }
                     // The offset is taken before the header is written, matching the position that
                     // obj would record.
-                    var data = box.ToArray(); offsets.Add(file.Position);
+                    var data = jpegStream.ToArray(); offsets.Add(file.Position);
                     write((id + 2) + " 0 obj\n<< /Type /XObject /Subtype /Image /Width " + bitmap.Width + " /Height " + bitmap.Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + data.Length + " >>\nstream\n"); file.Write(data, 0, data.Length); write("\nendstream\nendobj\n");
                 }
             }
