@@ -38,7 +38,7 @@ namespace ConnectOrderPrint {
                 if (args.Length > 1 && args[0] == "--api-test") {
                     var cfg = Disk.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(args[1]));
                     var s = new Settings { Token = (string)cfg["token"], LocalHttp = true };
-                    var reply = new Api(s).Call("poll", null, null, null, null);
+                    var reply = new Api(s).Call("poll");
                     if (reply.jobs == null || reply.jobs.Count != 1 || reply.jobs[0].order.items.Count != 1) throw new Exception("Client API decoding failed");
                     File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client-api-test.txt"), "PASS: Windows client authenticated to Stage and decoded the synthetic order.");
                     return;
@@ -182,9 +182,9 @@ namespace ConnectOrderPrint {
             }
             var text = new Label { Dock = DockStyle.Fill, Padding = new Padding(10), Text = "Slike se učitavaju u administraciji: Narudžbe → Connect Order Print → Slike i ispis.\n\nConnect logo (1200 × 400 px) uređuje master administrator; logo prikazuje se u podnožju ispisa. Prodavatelj zasebno učitava kvadratni logo aplikacije (600 × 600 px, prozirni PNG), izduženi logo zaglavlja ispisa (1200 × 400 px) i banner aplikacije (1600 × 400 px).\n\nFormat odaberite u Postavkama. Predlošci: 58 mm / 48 mm sadržaja; 80 mm / 72 mm; 82 mm / 74 mm; A5 / 128 mm; A4 / 186 mm. POS slike automatski se pretvaraju u crno-bijele.\n\nPromjene slika stižu pri sljedećoj provjeri narudžbi. Za svaki format provjerite probni ispis prije rada." };
             table.Controls.Add(text, 0, 2); table.SetColumnSpan(text, 4);
-            var make = new Button { Text = "Otvori Vendor Admin — učitavanje slika", Dock = DockStyle.Fill };
-            table.Controls.Add(make, 0, 3); table.SetColumnSpan(make, 4);
-            make.Click += delegate {
+            var openAdmin = new Button { Text = "Otvori Vendor Admin — učitavanje slika", Dock = DockStyle.Fill };
+            table.Controls.Add(openAdmin, 0, 3); table.SetColumnSpan(openAdmin, 4);
+            openAdmin.Click += delegate {
                 try {
                     var u = new Uri(settings.Url);
                     // A relative URI resolves against the last '/' of the saved URL, so a base
