@@ -19,9 +19,8 @@ public class SettingsForm:Form
     {
         Icon=ApplicationIcon.Value;
         Text=L.T("Postavke")+" • Connect Order Print";
-        int formWidth=720;int formHeight=810;
         // The height is capped to the screen's working area so the dialog fits on small displays.
-        Size=new Size(formWidth,Math.Min(formHeight,Screen.FromControl(this).WorkingArea.Height));MinimumSize=new Size(660,560);StartPosition=FormStartPosition.CenterParent;Font=new Font("Segoe UI",10);BackColor=Color.White;
+        Size=new Size(720,Math.Min(810,Screen.FromControl(this).WorkingArea.Height));MinimumSize=new Size(660,560);StartPosition=FormStartPosition.CenterParent;Font=new Font("Segoe UI",10);BackColor=Color.White;
         var table=new TableLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new Padding(24),ColumnCount=2};table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,195));table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));Controls.Add(table);
         // RowCount++ returns the old count, which is the index of the new row.
         Action<string,Control> add=delegate(string label,Control control){int row=table.RowCount++;table.RowStyles.Add(new RowStyle(SizeType.Absolute,38));var l=new Label{Text=L.T(label),AutoSize=true,MaximumSize=new Size(185,0),Padding=new Padding(0,5,0,0)};table.Controls.Add(l,0,row);control.Anchor=AnchorStyles.Left|AnchorStyles.Right;table.Controls.Add(control,1,row);};
